@@ -201,6 +201,17 @@ public partial class MainWindow
         else try { DragMove(); } catch (InvalidOperationException) { }
     }
 
+    private static T? FindVisualParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        // Walks up the visual tree; a non-Visual source such as a Run ends the walk.
+        while (element is Visual)
+        {
+            if (element is T match) return match;
+            element = VisualTreeHelper.GetParent(element);
+        }
+        return null;
+    }
+
     private void NavShortcuts_Click(object sender, RoutedEventArgs e) => ShowView("Atalhos", "Gerencie suas frases rápidas e atalhos.", ShortcutsView);
 
     private void NavCategories_Click(object sender, RoutedEventArgs e)
@@ -208,7 +219,7 @@ public partial class MainWindow
         new CategoriesWindow(this, () => GetCategories().Select(c => new CategoriesWindow.CategoryRow(c, _items.Count(x => CategoryManager.Same(x.Category, c)))).ToList(), ChangeCategory).ShowDialog();
     }
 
-    private void ChangeCategory(string? oldName, string newName)
+    private void ChangeCategory(string? oldName, string? newName)
     {
         // Snapshots are taken before the change so a failed save can be undone. Shortcut
         // categories are restored by index, which relies on _items keeping the same count and

@@ -452,6 +452,7 @@ namespace ExpansorDeTexto.Services
             return value.Trim().ToUpperInvariant();
         }
 
+        private sealed record ActivateRequest(string LicenseKey, string DeviceId);
         private sealed record TrialSessionResponse(string DeviceId, string Nonce, DateTime StartedAtUtc, DateTime ExpiresAtUtc, DateTime ServerTimeUtc, string Signature);
         private sealed record LicenseApiResponse(
             bool Success,
