@@ -19,7 +19,7 @@ public static class UsageSummary
             return new UsageTotals(all.Sum(x => x.Uses), all.Sum(x => x.SavedCharacters), all.Sum(x => x.TotalEstimatedSeconds));
         // Month runs from the first of the current month through today inclusive.
         var start = period == UsagePeriod.Today ? today : new DateOnly(today.Year, today.Month, 1);
-        // Items with no daily history contribute nothing to Today or Month totals.
+        // Items with no daily history contribute nothing to Day or Month totals.
         var days = all.SelectMany(x => x.DailyUsage ?? new()).Where(x => x.Date >= start && x.Date <= today).ToList();
         return new UsageTotals(days.Sum(x => x.Uses), days.Sum(x => x.SavedCharacters), days.Sum(x => x.SavedSeconds));
     }
