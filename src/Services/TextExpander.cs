@@ -32,7 +32,7 @@ public sealed class TextExpander : IDisposable
         _isEnabled = isEnabled;
         _expanded = expanded;
         _diagnostic = diagnostic;
-        _source = HwndSource.FromHwnd(windowHandle) ?? throw new InvalidOperationException("Janela do Abrevio indisponível para o gatilho.");
+        _source = HwndSource.FromHwnd(windowHandle) ?? throw new InvalidOperationException("Janela do programa indisponível para o gatilho.");
         Register(_hotkeyId, modifiers, key);
         _modifiers = modifiers; _key = key;
         _hook = WndProc;

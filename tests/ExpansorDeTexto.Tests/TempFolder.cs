@@ -5,7 +5,7 @@ namespace ExpansorDeTexto.Tests;
 /// </summary>
 public sealed class TempFolder : IDisposable
 {
-    public string Path { get; } = Directory.CreateTempSubdirectory("abrevio-tests-").FullName;
+    public string Path { get; } = Directory.CreateTempSubdirectory("ExpansorDeTexto-tests-").FullName;
 
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
