@@ -658,9 +658,6 @@ public partial class MainWindow
             MessageBox.Show("Informe uma velocidade entre 1 e 300 palavras por minuto.", "Configurações", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        _settings.TypingWordsPerMinute = wpm;
-        _settings.Enabled = SettingsEnabledCheck.IsChecked == true;
-        UpdateEnabledToggleVisual();
         if (TriggerKeyBox.SelectedValue is not uint key || key == 0)
         {
             MessageBox.Show("Escolha a tecla final do gatilho.", "Configurações", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -678,6 +675,9 @@ public partial class MainWindow
             MessageBox.Show("Evite usar letras ou números sozinhos como gatilho, pois essa tecla deixaria de funcionar normalmente ao digitar. Use uma tecla de função ou uma combinação.", "Configurações", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+        _settings.TypingWordsPerMinute = wpm;
+        _settings.Enabled = SettingsEnabledCheck.IsChecked == true;
+        UpdateEnabledToggleVisual();
         try
         {
             // The hotkey is registered before the settings change, so a registration failure
