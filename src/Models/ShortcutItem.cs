@@ -9,7 +9,7 @@ public class ShortcutItem
 {
     public string Shortcut { get; set; } = "";
     public string Phrase { get; set; } = "";
-    // M16 (v12.2): Numeração fixa por atalho
+    // Numeração fixa por atalho
     public long? CreationOrder { get; set; }
     /// <summary>
     /// New shortcuts fall into "Geral" unless a category is given.
@@ -22,7 +22,7 @@ public class ShortcutItem
 
     public long SavedCharacters { get; set; }
 
-    // v13.9: uso agregado por dia.
+    // Uso agregado por dia.
     public List<DailyUsage> DailyUsage { get; set; } = new();
 
     /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace ExpansorDeTexto.Services;
 
 /// <summary>
-/// Contrato do serviço de licença (v3.1). Permite trocar a implementação local
+/// Contrato do serviço de licença. Permite trocar a implementação local
 /// por uma consulta a servidor, sem mexer nas janelas que usam a licença.
 /// </summary>
 public interface ILicenseService
@@ -57,7 +57,7 @@ public interface ILicenseService
     /// </summary>
     void Deactivate();
 
-    /// <summary>v14.7: consome o direito de emitir o aviso de expiração próxima
+    /// <summary>Consome o direito de emitir o aviso de expiração próxima
     /// de uma licença comprada.</summary>
     bool TakeExpiryReminder();
 }
