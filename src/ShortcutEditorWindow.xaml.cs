@@ -61,9 +61,9 @@ public partial class ShortcutEditorWindow
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // ValidateShortcut returns true when the name is a duplicate, so a true result blocks
+        // CheckDuplicate returns true when the name is a duplicate, so a true result blocks
         // saving.
-        if (ValidateShortcut())
+        if (CheckDuplicate())
         {
             ShortcutBox.Focus();
             return;
@@ -102,9 +102,9 @@ public partial class ShortcutEditorWindow
         Close();
     }
 
-    private void ShortcutBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => ValidateShortcut();
+    private void ShortcutBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => CheckDuplicate();
 
-    private bool ValidateShortcut()
+    private bool CheckDuplicate()
     {
         var duplicate = _isDuplicate(ShortcutBox.Text.Trim());
         // TextChanged can fire during InitializeComponent before DuplicateWarning is assigned,
