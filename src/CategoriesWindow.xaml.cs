@@ -11,13 +11,13 @@ public partial class CategoriesWindow : Window
     /// Takes (current name, new name). A null current name (from New) creates, a null new name
     /// deletes, and both set renames. It throws with a user-facing message on invalid input.
     /// </summary>
-    private readonly Action<string, string?> _change;
+    private readonly Action<string?, string?> _change;
     /// <summary>
     /// Null while creating a new category, otherwise the name being edited.
     /// </summary>
     private string? _editing;
 
-    public CategoriesWindow(Window owner, Func<List<CategoryRow>> read, Action<string, string?> change)
+    public CategoriesWindow(Window owner, Func<List<CategoryRow>> read, Action<string?, string?> change)
     {
         InitializeComponent();
         Owner = owner;
@@ -58,9 +58,9 @@ public partial class CategoriesWindow : Window
     {
         try
         {
-            // Passes null for a new category despite the `!`. The raw text goes in, and the
+            // Passes null for a new category. The raw text goes in, and the
             // callback handles trimming and validation.
-            _change(_editing!, NameBox.Text);
+            _change(_editing, NameBox.Text);
             // Selects the trimmed name, since that is how the saved category is expected to
             // appear.
             Refresh(NameBox.Text.Trim());
