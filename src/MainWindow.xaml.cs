@@ -739,16 +739,13 @@ public partial class MainWindow
         if (_items == null || _settings == null) return;
         var today = DateOnly.FromDateTime(DateTime.Now);
         var all = UsageSummary.Calculate(_items, UsagePeriod.All, today);
-        var uses = all.Uses;
-        var characters = all.Characters;
-        var seconds = all.Seconds;
         TotalShortcutsText.Text = _items.Count.ToString("N0");
-        TotalUsesText.Text = uses.ToString("N0");
-        TotalCharsText.Text = characters.ToString("N0");
-        SavedTimeCard.Text = FormatDuration(seconds);
+        TotalUsesText.Text = all.Uses.ToString("N0");
+        TotalCharsText.Text = all.Characters.ToString("N0");
+        SavedTimeCard.Text = FormatDuration(all.Seconds);
         // The money value is hours times the hourly cost. For example, 1800 s at R$ 50,00 per hour
         // gives R$ 25,00.
-        MoneySavedCard.Text = ((decimal)(seconds / 3600d) * _settings.HourlyLaborCost).ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
+        MoneySavedCard.Text = all.Value(_settings.HourlyLaborCost).ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
         var culture = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
         var monthly = UsageSummary.Calculate(_items, UsagePeriod.Month, today);
         MonthlyGainText.Text = $"Neste mês: {FormatDuration(monthly.Seconds)} recuperados • {monthly.Value(_settings.HourlyLaborCost).ToString("C2", culture)} estimados";
@@ -765,13 +762,10 @@ public partial class MainWindow
         var period = PeriodFilter.SelectedIndex switch { 0 => UsagePeriod.Today, 1 => UsagePeriod.Month, _ => UsagePeriod.All };
         var today = DateOnly.FromDateTime(DateTime.Now);
         var totals = UsageSummary.Calculate(_items, period, today);
-        var uses = totals.Uses;
-        var characters = totals.Characters;
-        var seconds = totals.Seconds;
         StatsShortcutsText.Text = _items.Count.ToString("N0");
-        StatsUsesText.Text = uses.ToString("N0");
-        StatsCharsText.Text = characters.ToString("N0");
-        StatsTimeText.Text = FormatDuration(seconds);
+        StatsUsesText.Text = totals.Uses.ToString("N0");
+        StatsCharsText.Text = totals.Characters.ToString("N0");
+        StatsTimeText.Text = FormatDuration(totals.Seconds);
         StatsMoneyText.Text = totals.Value(_settings.HourlyLaborCost).ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
 
         CategorySavingsPanel.Children.Clear();
@@ -786,21 +780,21 @@ public partial class MainWindow
             var row = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
             // The share is taken against the period total. Math.Max(1, …) avoids dividing by zero
             // when the total is 0.
-            row.Children.Add(new TextBlock { Text = $"{c.Name} — {FormatDuration(c.Seconds)} ({c.Seconds / Math.Max(1, seconds):P0})", TextWrapping = TextWrapping.Wrap });
+            row.Children.Add(new TextBlock { Text = $"{c.Name} — {FormatDuration(c.Seconds)} ({c.Seconds / Math.Max(1, totals.Seconds):P0})", TextWrapping = TextWrapping.Wrap });
             // The list is sorted in descending order, so the first category sets the bar maximum
             // and fills its bar completely.
             row.Children.Add(new ProgressBar { Minimum = 0, Maximum = categories[0].Seconds, Value = c.Seconds, Height = 10, Margin = new Thickness(0, 5, 0, 0), Foreground = (Brush)FindResource("BrandGradient"), Background = (Brush)FindResource("Line") });
             CategorySavingsPanel.Children.Add(row);
         }
 
-        StatsSummaryText.Text = $"Você já realizou {uses:N0} expansões.\n\n" +
-            $"Isso representa {characters:N0} caracteres que não precisaram ser digitados manualmente.\n\n" +
-            $"Tempo estimado economizado: {FormatDuration(seconds)}.\n\n" +
+        StatsSummaryText.Text = $"Você já realizou {totals.Uses:N0} expansões.\n\n" +
+            $"Isso representa {totals.Characters:N0} caracteres que não precisaram ser digitados manualmente.\n\n" +
+            $"Tempo estimado economizado: {FormatDuration(totals.Seconds)}.\n\n" +
             $"Valor do tempo economizado: {totals.Value(_settings.HourlyLaborCost).ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"))}.\n\n" +
             $"Velocidade considerada: {_settings.TypingWordsPerMinute} palavras por minuto.";
         StatsBarsPanel.Children.Clear();
         var topShortcuts = _items.Select(x => new { x.Shortcut, Totals = UsageSummary.Calculate(new[] { x }, period, today) })
-            .Select(x => new { x.Shortcut, x.Totals.Uses, Seconds = x.Totals.Seconds })
+            .Select(x => new { x.Shortcut, x.Totals.Uses, x.Totals.Seconds })
             .Where(x => x.Uses > 0).OrderByDescending(x => x.Seconds).Take(6).ToList();
         // Bar widths are scaled against the largest shortcut, which gets 430 px. Every bar keeps
         // at least 8 px so small savings stay visible.
