@@ -59,8 +59,8 @@ public sealed class ProblemReportWindow : System.Windows.Window
             // An environment override wins over the configured base URL; its trailing slashes are
             // reduced to one so relative paths append under it instead of replacing its last
             // segment.
-            var raw = string.IsNullOrWhiteSpace(rawBaseUrl) ? LicenseApiOptions.ConfiguredBaseUrl : rawBaseUrl.TrimEnd('/') + "/";
-            var baseUri = new Uri(raw);
+            var baseUrl = string.IsNullOrWhiteSpace(rawBaseUrl) ? LicenseApiOptions.ConfiguredBaseUrl : rawBaseUrl.TrimEnd('/') + "/";
+            var baseUri = new Uri(baseUrl);
             // Plain HTTP is refused except for loopback hosts, since the body carries the device
             // id and licence key.
             if (baseUri.Scheme != Uri.UriSchemeHttps && !baseUri.IsLoopback) throw new InvalidOperationException("O servidor de suporte precisa usar HTTPS.");
